@@ -1,0 +1,12 @@
+using System;
+
+namespace MideNex
+{
+    public sealed class DrasavanException : Exception
+    {
+        public DrasavanException(string text)
+            : base(text)
+        {
+        }
+    }
+}
