@@ -505,7 +505,7 @@ namespace MideNex {
 
         public bool isFlashError => (Data[54] * Bit8 + Data[55] & 7) != 7;
 
-        public object[] Status {
+        public string[] Status {
             get {
                 var res = new List<string>();
                 var status = Data[54] * Bit8 + Data[55];

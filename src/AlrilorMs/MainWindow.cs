@@ -5,23 +5,9 @@ using System.Windows.Threading;
 using System.Collections.Generic;
 using System.Threading;
 using Microsoft.Win32;
-using Device;
-using ModbasDevices;
-using Support;
 
 namespace MideNex
 {
-    // Перечисление результатов подключения модема
-    //--------------------------------------------
-    public enum AnswerByServer
-    {
-       CONNECTED,
-       CONNECTED4,
-       NOTCONNECTED,
-       BUSY,
-       NOANSWER,
-    }
-
     /// <summary>
     /// Форма связи с удаленным устройством
     /// </summary>

@@ -7,10 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Adjuster;
-using MideNex.Windows;
 using Microsoft.Win32;
-using MODEM.Windows;
 using static System.BitConverter;
 
 namespace MideNex

@@ -9,10 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using MideNex.Modbus;
-using MideNex.Views;
-using MideNex.Extensions;
-using MideNex.Windows;
 
 namespace MideNex
 {

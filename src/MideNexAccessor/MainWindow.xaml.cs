@@ -1,10 +1,6 @@
 namespace MideNex
 {
-    using MideNex.Helpers;
-    using MideNex.Objects;
-    using MideNexAccessor;
     using Microsoft.Win32;
-    using ModbusRTU;
     using System;
     using System.Collections;
     using System.Collections.Generic;
