@@ -498,7 +498,7 @@ namespace MideNex
 
         private void tabControlMenu_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            isSMSTabSelected = tabControlMenu.SelectedIndex == 8;
+            isSMSTabSelected = tabControlMenu.SelectedIndex == 5;
         }
 
 

@@ -335,14 +335,14 @@ namespace MideNex
             // <- LAN
             if (ModemData.VPoInt >= 400 && ModemData.VPoInt < 600)
             {
-                ((tabControlMenu.Items[8] as TabItem).Visibility) = System.Windows.Visibility.Visible;
+                ((tabControlMenu.Items[7] as TabItem).Visibility) = System.Windows.Visibility.Visible;
                 this.tbLanIpAddress.Text = ModemData.GetLanIp();
                 this.tbLanMask.Text = ModemData.GetLanMask();
                 this.tbLanPort.Text = ModemData.GetLanPort();
             }
             else
             {
-                ((tabControlMenu.Items[8] as TabItem).Visibility) = System.Windows.Visibility.Collapsed;
+                ((tabControlMenu.Items[7] as TabItem).Visibility) = System.Windows.Visibility.Collapsed;
             }
             if (ModemData.VPoInt >= 413 && ModemData.VPoInt < 600)
             {
