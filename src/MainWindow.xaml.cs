@@ -68,7 +68,7 @@ namespace MideNex
             // "Размыкание (из 1 в 0)"
             else
             {
-                DigOn1_Label.Content = "Размыкание (из 0 в 1)";
+                DigOn1_Label.Content = "Размыкание (из 1 в 0)";
                 _data.SetRbDo110(true);
             }
             CheckForEnableApplyButton();
@@ -89,7 +89,7 @@ namespace MideNex
             // "Размыкание (из 1 в 0)"
             else
             {
-                DigOn2_Label.Content = "Размыкание (из 0 в 1)";
+                DigOn2_Label.Content = "Размыкание (из 1 в 0)";
                 _data.SetRbDo210(true);
             }
             CheckForEnableApplyButton();
@@ -477,7 +477,7 @@ namespace MideNex
 			// "Размыкание (из 1 в 0)"
 			else
 			{
-                FTPDigOn1_Label.Content = "Размыкание (из 0 в 1)";
+                FTPDigOn1_Label.Content = "Размыкание (из 1 в 0)";
 				_data.SetRbGprs110(true);
 			}
 			CheckForEnableApplyButton();
@@ -498,7 +498,7 @@ namespace MideNex
 			// "Размыкание (из 1 в 0)"
 			else
 			{
-                FTPDigOn2_Label.Content = "Размыкание (из 0 в 1)";
+                FTPDigOn2_Label.Content = "Размыкание (из 1 в 0)";
 				_data.SetRbGprs210(true);
 			}
 			CheckForEnableApplyButton();

@@ -155,7 +155,7 @@ namespace MideNex {
                     res.Add("FTP: Сработал по причине пропадания сетевого питания");
                 if((curr & Bit9) > 0)
                     res.Add("FTP: Сработал по причине появления сетевого питания");
-                var mask = (curr & 0xE00) >> 10;
+                var mask = (curr & 0x1C00) >> 10;
                 if(mask == 1)
                     res.Add("Команда с сервера - читать уставки и параметры");
                 else if(mask == 2)
@@ -1364,7 +1364,7 @@ namespace MideNex {
         public string GetIMEI() {
             var offset = 0x11E;
             var endOffset = 0x11E + 20;
-            if(VPoInt >= 0x501) {
+            if(VPoInt >= 501) {
                 offset += 166;
                 endOffset += 166;
             }
@@ -1928,7 +1928,7 @@ namespace MideNex {
                 if(value == 3)
                     value = 254;
             } else if(VPoInt >= 0x13E && VPoInt < 0x190) {
-                if(value == 4)
+                if(value == (VPoInt == 0x13E ? 4 : 6))
                     value = 254;
             } else if(VPoInt == 0x190) {
                 switch (value) {
@@ -1979,6 +1979,9 @@ namespace MideNex {
                         break;
                     case 5:
                         value = 6;
+                        break;
+                    case 6:
+                        value = 7;
                         break;
                     case 7:
                         value = 8;

@@ -190,6 +190,10 @@ namespace MideNex
 			CheckForEnableApplyButton();
 			ReadConfigFile();
 
+		    checkSMSWorker.DoWork += checkSMSWorker_DoWork;
+			stayConnectionWorker.DoWork += stayConnectionWorker_DoWork;
+			inactionWorker.DoWork += inactionWorker_DoWork;
+
 			if (!_isAdjuster)
 			{
 				cbBaudrate.SelectedIndex = 10;
@@ -224,9 +228,6 @@ namespace MideNex
 		    popup2.Child = tb2;
 		    popup2.Placement = PlacementMode.Center;
 
-		    checkSMSWorker.DoWork += checkSMSWorker_DoWork;
-			stayConnectionWorker.DoWork += stayConnectionWorker_DoWork;
-			inactionWorker.DoWork += inactionWorker_DoWork;
 			btDisconnect.IsEnabled = false;
 			bt2B.IsEnabled = false;
 			tabControlMenu.SelectedIndex = 1;

@@ -788,6 +788,10 @@ namespace MideNex
 		{
 			try
 			{
+				if (!_isConnectedToCSD && !_isServer && !_isAdjuster &&
+				    !TryDial())
+					return;
+
 				Cursor = Cursors.Wait;
 				var statusWindow = _isServer
 					                   ? new StatusWindow(cbPortsServer.Text, cbModemPhoneServer.Text, cbOwnPhone.Text, cbBaudrate.Text, true,
@@ -796,7 +800,7 @@ namespace MideNex
 					                                      ModemActions.AcceptFirmware, new AdjusterSettings(_isAdjuster, _isShowAll));
 				statusWindow.ShowDialog();
 
-				if (statusWindow.Successfully && statusWindow.Data != null)
+				if (statusWindow.Successfully)
 				{
 					btAcceptFirmware.Visibility = Visibility.Hidden;
 
@@ -895,7 +899,7 @@ namespace MideNex
 				Cursor = Cursors.Wait;
 
 				var statusWindow = new StatusWindow(cbModemPhone.Text, _isAdjuster ? cbPorts485.Text : cbPortsCSD.Text, cbBaudrate.Text, _is2G.IsChecked.Value,
-				                                    ModemActions.GetLogs, new AdjusterSettings(_isAdjuster, _isShowAll));
+				                                    ModemActions.GetLogs, ModemData.Data, new AdjusterSettings(_isAdjuster, _isShowAll));
 				statusWindow.ShowDialog();
 				completeReading = true;
 

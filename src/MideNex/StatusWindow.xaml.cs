@@ -968,7 +968,7 @@ namespace MideNex
                 array = modbus.GetFunction(252, 3, 0, 199, 0, 99);
                 if (worker.CancellationPending) return null;
                 if (array == null || array.Count != (modbus.isTCPAnswer ? 207 : 203)) CheckResponseAtModem(modbus);
-                from.AddRange(array.GetRange(modbus.isTCPAnswer ? 9 : 3, 198));
+                from.AddRange(array.GetRange(modbus.isTCPAnswer ? 9 : 3, 196)); // регистр 297 не используется: белый список с Data[594]
 
                 array = modbus.GetFunction(252, 3, 48, 72, 0, 50);
                 if (worker.CancellationPending) return null;
@@ -1173,7 +1173,7 @@ namespace MideNex
                             CheckResponseAtModem(modbus);
 
                         outp.AddRange(_isServer ? array.GetRange(11, batchlen * 2) : array.GetRange(5, batchlen * 2));
-                        outp.AddRange(_isServer ? array.GetRange(13 + batchlen * 2, (120 - batchlen) * 2) : array.GetRange(9 + batchlen * 2, (120 - batchlen) * 2));
+                        outp.AddRange(_isServer ? array.GetRange(13 + batchlen * 2, (120 - batchlen) * 2) : array.GetRange(7 + batchlen * 2, (120 - batchlen) * 2));
 
                         nrr = (byte)(120 - batchlen);
                         batchlen = 256 - nrr;
@@ -1347,8 +1347,8 @@ namespace MideNex
                         outp.AddRange(array.GetRange(0, n));
                         n = 0;
                     }
-                    MainWindow.SavedDearchiveEventLog = outp;
                 }
+                MainWindow.SavedDearchiveEventLog = outp;
                 MainWindow.SavedArchiveEventLogSize = n;
                 MainWindow.SavedArchiveEventLogFullSize = np100;
                 MainWindow.SavedBlockId = ni32;
@@ -1829,7 +1829,7 @@ namespace MideNex
                 case ModemActions.GetLogs:
                     int modelBSK = Data[52] * 256 + Data[53];
 
-                    if ((modelBSK >= 700) && (modelBSK < 800)) GetLogsBSK4();
+                    if ((modelBSK >= 700) && (modelBSK < 800)) e.Result = GetLogsBSK4();
                     else GetLogs();
                     break;
 
@@ -1908,6 +1908,7 @@ namespace MideNex
                     case ModemActions.GetArchiveEventLog:
                     case ModemActions.CheckFirmware:
                     case ModemActions.AcceptFirmware:
+                    case ModemActions.GetLogs:
                         byte[] array = (byte[]) e.Result;
                         if (array != null) Data = (byte[]) array.Clone();
                         else Data = null;

@@ -50,8 +50,8 @@ namespace MideNex
                 if (ModemData.GetRbDo101()) DigOn1_Slider.Value = 0;
                 if (ModemData.GetRbDo110()) DigOn1_Slider.Value = 1;
                 this.cbDOOut2.IsChecked = ModemData.GetCbDoOut2();
-                if (ModemData.GetRbDo101()) DigOn2_Slider.Value = 0;
-                if (ModemData.GetRbDo110()) DigOn2_Slider.Value = 1;
+                if (ModemData.GetRbDo201()) DigOn2_Slider.Value = 0;
+                if (ModemData.GetRbDo210()) DigOn2_Slider.Value = 1;
                 this.cbDO1_actions.Items.Clear();
                 this.cbDO1_actions.Items.Add("Уставки и параметры");
                 this.cbDO1_actions.Items.Add("Уставки и события");
@@ -270,7 +270,7 @@ namespace MideNex
                 {
                     this.cbConnType.Items.Add("FTP подключение");
                 }
-                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон»");
+                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo»");
                 if (ModemData.VPoInt >= 318 && ModemData.VPoInt < 400)
                 {
                     this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол прозрачный MODBUS");
@@ -282,21 +282,21 @@ namespace MideNex
                 }
                 if (ModemData.VPoInt >= 401 && ModemData.VPoInt < 404)
                 {
-                    this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон» (шифрование)");
+                    this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo» (шифрование)");
                     this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол прозрачный MODBUS");
                 }
                 if (ModemData.VPoInt >= 404)
                 {
-                    this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон» (шифрование)");
-                    this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Электон»");
-                    this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Электон» (шифрование)");
+                    this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo» (шифрование)");
+                    this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Torrevo»");
+                    this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Torrevo» (шифрование)");
                     this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол прозрачный MODBUS");
                     this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол прозрачный MODBUS");
                     this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол MODBUS OVER TCP");
                     this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол MODBUS OVER TCP");
                     tbPinCode.Text = ModemData.GetPinCode();
                     this.cbLanType.Items.Clear();
-                    this.cbLanType.Items.Add("протокол «Электон»");
+                    this.cbLanType.Items.Add("протокол «Torrevo»");
                     this.cbLanType.Items.Add("протокол прозрачный MODBUS");
                     this.cbLanType.Items.Add("протокол MODBUS OVER TCP");
                     if (ModemData.VPoInt >= 413)
@@ -317,12 +317,12 @@ namespace MideNex
             {
                 this.cbConnType.Items.Clear();
                 this.cbConnType.Items.Add("не используется");
-                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон»");
-                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон» (шифрование)");
-                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Электон» (шифрование SSL)");
-                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Электон»");
-                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Электон» (шифрование)");
-                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Электон» (шифрование SSL)");
+                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo»");
+                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo» (шифрование)");
+                this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол «Torrevo» (шифрование SSL)");
+                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Torrevo»");
+                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Torrevo» (шифрование)");
+                this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол «Torrevo» (шифрование SSL)");
                 this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол прозрачный MODBUS");
                 this.cbConnType.Items.Add("Постоянное подключение/Сервер/протокол прозрачный MODBUS");
                 this.cbConnType.Items.Add("Постоянное подключение/Клиент/протокол MODBUS TCP");
