@@ -1076,9 +1076,9 @@ namespace MideNex
                     {
                         if (GetResponse(9 + subBlockSize))
                         {
-                            int bitNumber = GSMGetReceivedPackage(_buffer[6]);
+                            int bitNumber = GSMGetReceivedPackage(_buffer[isTCPAnswer ? 12 : 6]);
 
-                            correctPackagesDict.Add(bitNumber, _buffer.GetRange(7, subBlockSize).ToArray());
+                            correctPackagesDict.Add(bitNumber, _buffer.GetRange(isTCPAnswer ? 13 : 7, subBlockSize).ToArray());
                             packagesDict[bitNumber] = true;
                         }
                         else

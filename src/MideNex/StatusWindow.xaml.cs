@@ -109,8 +109,8 @@ namespace MideNex
             worker = new BackgroundWorker {WorkerReportsProgress = true, WorkerSupportsCancellation = true};
 
             Logs = string.Empty;
-            _address = "modem-server.example";
-            _address_port = 5201;
+            _address = Properties.Settings.Default.ServerAddress;
+            _address_port = Properties.Settings.Default.ServerPort;
 
             DefaultStyleKey = typeof(MainWindow);
 
@@ -169,8 +169,8 @@ namespace MideNex
             worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
 
             Logs = string.Empty;
-            _address = "modem-server.example";
-            _address_port = 5201;
+            _address = Properties.Settings.Default.ServerAddress;
+            _address_port = Properties.Settings.Default.ServerPort;
 
             DefaultStyleKey = typeof(MainWindow);
 
@@ -704,10 +704,10 @@ namespace MideNex
                         throw new Exception("Ошибка передачи одной из частей прошивки!");
 
                     // the first check sum value
-                    int resp1 = response[7];
+                    int resp1 = response[modbus.isTCPAnswer ? 13 : 7];
 
                     // the second check sum value
-                    int resp2 = response[8];
+                    int resp2 = response[modbus.isTCPAnswer ? 14 : 8];
 
                     // if check sums unequal then error
                     if (screamBlock[0] != resp2 || screamBlock[1] != resp1) 
@@ -1247,7 +1247,7 @@ namespace MideNex
                 {
                     array = modbus.GetFunctionPackage1013(_isServer ? 2013 : 1013, idStation, 2);
                     if (worker.CancellationPending) return null;
-                    if (array == null || array.Count != (_isServer ? 8 : 9)) CheckResponseAtModem(modbus);
+                    if (array == null || array.Count != (_isServer ? (modbus.isTCPAnswer ? 12 : 8) : 9)) CheckResponseAtModem(modbus);
 
                     AddMessageAndUpdateTimer("Архивация хронологии...\n");
 
@@ -1260,8 +1260,8 @@ namespace MideNex
                         if (worker.CancellationPending) return null;
                         if (_isServer)
                         {
-                            if (array == null || array.Count != (7)) CheckResponseAtModem(modbus);
-                            bytenm = ((array[3]*256 + array[4]) & 16);
+                            if (array == null || array.Count != (modbus.isTCPAnswer ? 11 : 7)) CheckResponseAtModem(modbus);
+                            bytenm = ((array[modbus.isTCPAnswer ? 9 : 3]*256 + array[modbus.isTCPAnswer ? 10 : 4]) & 16);
                             System.Threading.Thread.Sleep(5000);
                         }
                         else
@@ -1274,9 +1274,10 @@ namespace MideNex
 
                     array = modbus.GetFunction(252, 3, 0, 102, 0, 2);
                     if (worker.CancellationPending) return null;
-                    if (array == null || array.Count != (9)) CheckResponseAtModem(modbus);
+                    if (array == null || array.Count != (modbus.isTCPAnswer ? 13 : 9)) CheckResponseAtModem(modbus);
 
-                    n = (array[3] << 8) + array[4] + (array[5] << 24) + (array[6] << 16);
+                    int at = modbus.isTCPAnswer ? 9 : 3;
+                    n = (array[at] << 8) + array[at + 1] + (array[at + 2] << 24) + (array[at + 3] << 16);
                     np100 = n;
                     ni32 = 0;
                     MainWindow.SavedArchiveEventLogSize = n;
@@ -1795,6 +1796,7 @@ namespace MideNex
         private void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             List<byte> stationResponse;
+            int at = _isServer && MainWindow.server.isTCPAnswer ? 9 : 3;
             switch (_action)
             {
                 case ModemActions.Connect:
@@ -1847,7 +1849,7 @@ namespace MideNex
                     }
                     else
                     {
-                        idStation = (byte)(stationResponse[3] * 256 + stationResponse[4]);
+                        idStation = (byte)(stationResponse[at] * 256 + stationResponse[at + 1]);
                         e.Result = GetEventLog();
                         if (e.Result != null)
                             Successfully = true;
@@ -1864,7 +1866,7 @@ namespace MideNex
                     }
                     else
                     {
-                        idStation = (byte)(stationResponse[3] * 256 + stationResponse[4]);
+                        idStation = (byte)(stationResponse[at] * 256 + stationResponse[at + 1]);
                         e.Result = GetArchiveEventLog();
                         if (e.Result != null)
                             Successfully = true;

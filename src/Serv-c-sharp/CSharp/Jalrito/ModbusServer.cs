@@ -165,8 +165,14 @@ namespace MideNex
             readTimeoutStopWatch.Start();            
             byte[] receive = new byte[1060];
 
+            _buffer.Clear();
+
             if (new StackFrame(2).GetMethod().ToString().Contains("GetEventLog") ||
                 new StackFrame(2).GetMethod().ToString().Contains("GetFunction2B"))
+            {
+                responseSize += 4;
+            }
+            else if (isTCPAnswer && !new StackFrame(1).GetMethod().ToString().Contains("GetResponseFirmware"))
             {
                 responseSize += 4;
             }
@@ -175,11 +181,6 @@ namespace MideNex
             {
                 timeout = 3000;
             }                
-
-            if (isTCPAnswer)
-            {
-                responseSize += 4;
-            }
 
             while (readTimeoutStopWatch.ElapsedMilliseconds < timeout)
             {
