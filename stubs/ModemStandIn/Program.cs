@@ -213,7 +213,9 @@ namespace ModemStandIn
                     }
                     if (pdu[4] == 0x90)
                         data[3] = (byte)_files.Length;
-                    for (int i = 0; pdu[4] == 0 && i < data.Length; i++) data[i] = (byte)('A' + i % 26);
+                    if (pdu[4] == 0)        // номер поля, длина, текст: имя, версия, версия ПО
+                        new byte[] { 0, 10 }.Concat(Encoding.ASCII.GetBytes("MIDENEX-SI")).Concat(new byte[] { 1, 4 })
+                            .Concat(Encoding.ASCII.GetBytes("1.00")).Concat(new byte[] { 2, 4 }).Concat(Encoding.ASCII.GetBytes("1.00")).ToArray().CopyTo(data, 0);
                     return new byte[] { StationId, 0x2B, 0x0E, pdu[3], 0, 0, 0, 1 }.Concat(data).ToArray();
                 case 0x14:
                     var answer = new List<byte> { StationId, 0x14, 0 };
