@@ -302,11 +302,7 @@ namespace ModemStandIn
             }
         }
 
-        static void Send(Socket socket, byte[] bytes, string what)
-        {
-            socket.Send(bytes);
-            Log("-> " + what);
-        }
+        static void Send(Socket socket, byte[] bytes) => socket.Send(bytes);
 
         static void Session(Socket socket, string answer)
         {
@@ -321,8 +317,8 @@ namespace ModemStandIn
             string own = Encoding.ASCII.GetString(buffer.Take(20).ToArray()).TrimEnd('\0');
             string modem = Encoding.ASCII.GetString(buffer.Skip(20).Take(20).ToArray()).TrimEnd('\0');
             buffer.RemoveRange(0, 40);
-            Log($"<- подключение: клиент {own}, модем {modem}");
-            Send(socket, Encoding.ASCII.GetBytes(answer), answer);
+            Log($"<- подключение: клиент {own}, модем {modem}, ответ {answer}");
+            Send(socket, Encoding.ASCII.GetBytes(answer));
             if (answer == "BUSY") return;
             bool mbapAlways = answer == "CONNECTED4";
 
@@ -346,7 +342,7 @@ namespace ModemStandIn
                         bool rtu = !mbapAlways && pdu[0] == Bsk.Unit;
                         var reply = rtu ? WithCrc(answers[i])
                                         : new byte[] { 0, 1, 0, 0, (byte)(answers[i].Length >> 8), (byte)answers[i].Length }.Concat(answers[i]).ToArray();
-                        Send(socket, reply, Hex(reply));
+                        Send(socket, reply);
                     }
                     continue;
                 }
@@ -357,15 +353,15 @@ namespace ModemStandIn
                     case "STOPWORK":
                         return;
                     case "CHCKFRMWR":
-                        Send(socket, Encoding.ASCII.GetBytes("LATEST"), "LATEST");
+                        Send(socket, Encoding.ASCII.GetBytes("LATEST"));
                         Thread.Sleep(300);
-                        Send(socket, Encoding.ASCII.GetBytes("00"), "00");
+                        Send(socket, Encoding.ASCII.GetBytes("00"));
                         break;
                     case "FRMWRBYSRVR":
                         foreach (var token in new[] { "+STEP", "+STEP", "+STEP", "FNLLY" })
                         {
                             Thread.Sleep(300);
-                            Send(socket, Encoding.ASCII.GetBytes(token), token);
+                            Send(socket, Encoding.ASCII.GetBytes(token));
                         }
                         break;
                 }
@@ -423,11 +419,7 @@ namespace ModemStandIn
             var buffer = new List<byte>();
             var silence = System.Diagnostics.Stopwatch.StartNew();
 
-            void Reply(string text)
-            {
-                port.Write(text);
-                Log("-> " + text.Replace("\r", "\\r").Replace("\n", "\\n"));
-            }
+            void Reply(string text) => port.Write(text);
 
             while (true)
             {
@@ -475,7 +467,6 @@ namespace ModemStandIn
                     {
                         var frame = WithCrc(answer);
                         port.Write(frame, 0, frame.Length);
-                        Log("-> " + Hex(frame));
                     }
                     continue;
                 }
