@@ -41,7 +41,7 @@ public class ServerJobTests : IDisposable
     // Сервер в фоне: его исключение не роняет процесс тестов, а приходит в Wait()
     static Task Peer(Action serve) => Task.Factory.StartNew(serve, TaskCreationOptions.LongRunning);
 
-    static byte[] Mbap(params byte[] pdu) => new byte[] { 0, 1, 0, 0, 0, (byte)pdu.Length }.Concat(pdu).ToArray();
+    static byte[] Mbap(params byte[] pdu) => new byte[] { 0, 1, 0, 0 }.Concat(Register(pdu.Length)).Concat(pdu).ToArray();
 
     static byte[] Register(int value) => new byte[] { (byte)(value >> 8), (byte)value };
 
@@ -92,7 +92,7 @@ public class ServerJobTests : IDisposable
             for (int bit = 0; bit < 3; bit++)
             {
                 var pdu = new byte[] { 0xFC, 5, 0x07, 0xE7, 0, 1, (byte)(1 << bit) }.Concat(Enumerable.Repeat((byte)(0xB0 + bit), 1024)).ToArray();
-                _peer.Send(connected4 ? Mbap(pdu).Take(4).Concat(Register(pdu.Length)).Concat(pdu).ToArray() : Pty.Rtu(pdu));
+                _peer.Send(connected4 ? Mbap(pdu) : Pty.Rtu(pdu));
                 Thread.Sleep(300);
             }
         });
