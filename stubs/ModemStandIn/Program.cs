@@ -302,8 +302,6 @@ namespace ModemStandIn
             }
         }
 
-        static void Send(Socket socket, byte[] bytes) => socket.Send(bytes);
-
         static void Session(Socket socket, string answer)
         {
             var buffer = new List<byte>();
@@ -318,7 +316,7 @@ namespace ModemStandIn
             string modem = Encoding.ASCII.GetString(buffer.Skip(20).Take(20).ToArray()).TrimEnd('\0');
             buffer.RemoveRange(0, 40);
             Log($"<- подключение: клиент {own}, модем {modem}, ответ {answer}");
-            Send(socket, Encoding.ASCII.GetBytes(answer));
+            socket.Send(Encoding.ASCII.GetBytes(answer));
             if (answer == "BUSY") return;
             bool mbapAlways = answer == "CONNECTED4";
 
@@ -342,7 +340,7 @@ namespace ModemStandIn
                         bool rtu = !mbapAlways && pdu[0] == Bsk.Unit;
                         var reply = rtu ? WithCrc(answers[i])
                                         : new byte[] { 0, 1, 0, 0, (byte)(answers[i].Length >> 8), (byte)answers[i].Length }.Concat(answers[i]).ToArray();
-                        Send(socket, reply);
+                        socket.Send(reply);
                     }
                     continue;
                 }
@@ -353,15 +351,15 @@ namespace ModemStandIn
                     case "STOPWORK":
                         return;
                     case "CHCKFRMWR":
-                        Send(socket, Encoding.ASCII.GetBytes("LATEST"));
+                        socket.Send(Encoding.ASCII.GetBytes("LATEST"));
                         Thread.Sleep(300);
-                        Send(socket, Encoding.ASCII.GetBytes("00"));
+                        socket.Send(Encoding.ASCII.GetBytes("00"));
                         break;
                     case "FRMWRBYSRVR":
                         foreach (var token in new[] { "+STEP", "+STEP", "+STEP", "FNLLY" })
                         {
                             Thread.Sleep(300);
-                            Send(socket, Encoding.ASCII.GetBytes(token));
+                            socket.Send(Encoding.ASCII.GetBytes(token));
                         }
                         break;
                 }
