@@ -132,6 +132,9 @@ namespace MideNex
             _isAdjuster = (bool)cb485.IsChecked;
             _isServer = (bool)cbServer.IsChecked;
 
+            if (!_isAdjuster && IsLoaded && !checkSMSWorker.IsBusy)
+                checkSMSWorker.RunWorkerAsync();
+
             if (_isAdjuster)
             {
                 btUpdate.IsEnabled = true;
