@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 
 namespace MideNex
 {
@@ -151,8 +152,10 @@ namespace MideNex
             btAcceptFirmware.Visibility = Visibility.Hidden;
             btDisconnect = NewButton("Отключиться", btDisconnect_Click);
             btLogs = NewButton("Считать логи", btLogs_Click);
+            var help = NewButton("Справка", btnHelp_Click);
+            help.Command = ApplicationCommands.Help;
             var toolbar = Stack(Orientation.Horizontal, btUpdate, btApply, bt2B, _btFirmware, btAcceptFirmware, btDisconnect, btLogs,
-                                NewButton("Справка", btnHelp_Click), about);
+                                help, about);
 
             tabControlMenu = new TabControl();
             tabControlMenu.SelectionChanged += tabControlMenu_SelectionChanged;
