@@ -63,15 +63,23 @@ public class ServerJobTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ReadSettingsInBothFramings(bool connected4)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(true, true)]
+    public void ReadSettingsInBothFramings(bool connected4, bool inTwoSegments)
     {
         _server.isTCPAnswer = connected4;
         var pdu = new byte[] { 252, 3, 200 }.Concat(Enumerable.Range(0, 200).Select(i => (byte)i)).ToArray();
         var answer = connected4 ? Mbap(pdu) : Pty.Rtu(pdu);
         byte[] request = null;
-        var peer = Peer(() => { request = Receive(); _peer.Send(answer); });
+        var peer = Peer(() =>
+        {
+            request = Receive();
+            int first = inTwoSegments ? 100 : answer.Length;
+            _peer.Send(answer, first, SocketFlags.None);
+            Thread.Sleep(300);
+            _peer.Send(answer.Skip(first).ToArray());
+        });
 
         var array = _server.GetFunction(252, 3, 0, 0, 0, 100);
         peer.Wait();
@@ -123,6 +131,26 @@ public class ServerJobTests : IDisposable
         Assert.Equal(registers, _server.GetFunction(1, 4, 0, 0, 0, 2).ToArray());
         Assert.Equal(records, _server.GetFunction14(1, 0x14, 0x07, 0x06, 0, 0, 0, 0, 0, 2).ToArray());
         peer.Wait();
+    }
+
+    [Fact]
+    public void EventLogPartIsKeptWholeWhenItComesInTwoSegments()
+    {
+        var answer = Mbap(new byte[] { 1, 0x2B, 14, 1 }.Concat(Enumerable.Range(0, 40).Select(i => (byte)i)).ToArray());
+        byte[] request = null;
+        var peer = Peer(() =>
+        {
+            request = Receive();
+            _peer.Send(answer, 20, SocketFlags.None);
+            Thread.Sleep(300);
+            _peer.Send(answer.Skip(20).ToArray());
+        });
+
+        var array = _server.GetFunction2BPart1Package(1);
+        peer.Wait();
+
+        Assert.Equal(Mbap(1, 0x2B, 14, 1, 0), request);
+        Assert.Equal(answer, array);
     }
 
     [Theory]

@@ -195,7 +195,7 @@ namespace MideNex
                 {
                     while (socket.Available > 0)
                     {
-                        readBytes = socket.Receive(receive);
+                        readBytes += socket.Receive(receive, readBytes, responseSize - readBytes, SocketFlags.None);
 
                         if (readBytes == responseSize)
                         {
@@ -246,6 +246,10 @@ namespace MideNex
                     while (socket.Available > 0)
                     {
                         responseSize = socket.Receive(receive);
+                        for (int i = 0; i < responseSize; i++)
+                        {
+                            _buffer.Add(receive[i]);
+                        }
                     }
                     readTimeoutStopWatch.Reset();
                     readTimeoutStopWatch.Start();
@@ -257,10 +261,6 @@ namespace MideNex
             }
 
             readTimeoutStopWatch.Stop();
-            for (int i = 0; i < responseSize; i++)
-            {
-                _buffer.Add(receive[i]);
-            }
 
             success = true;
             return success;
