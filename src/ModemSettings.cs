@@ -2445,11 +2445,11 @@ namespace MideNex {
         }
 
         public static bool operator ==(ModemSettings ms1, ModemSettings ms2) {
-            return ms1.Equals(ms2);
+            return Equals(ms1, ms2);
         }
 
         public static bool operator !=(ModemSettings ms1, ModemSettings ms2) {
-            return !ms1.Equals(ms2);
+            return !Equals(ms1, ms2);
         }
 
         public object Clone() {

@@ -109,5 +109,9 @@ public class ModemSettingsTests
         Assert.False(modemData != data);
         data.SetWhitelist("+79055254123", 0);
         Assert.True(modemData != data);
+
+        ModemSettings none = null;
+        Assert.True(none == null);
+        Assert.True(none != data);
     }
 }
