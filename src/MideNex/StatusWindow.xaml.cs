@@ -236,15 +236,19 @@ namespace MideNex
         }
 
         public StatusWindow(string port, string modemphone, string ownphone, string baudrate, bool isServer, ModemActions action, string firmware)
-            : this(port, modemphone, ownphone, baudrate, isServer, action)
+            : this(port, modemphone, ownphone, baudrate, isServer)
         {
             _firmware = firmware;
+            _action = action;
+            worker.RunWorkerAsync();
         }
 
         public StatusWindow(string port, string modemphone, string ownphone, string baudrate, bool isServer, ModemActions action, byte[] array)
-            : this(port, modemphone, ownphone, baudrate, isServer, action)
+            : this(port, modemphone, ownphone, baudrate, isServer)
         {
             if (array != null) Data = (byte[]) array.Clone();
+            _action = action;
+            worker.RunWorkerAsync();
         }
 
         /// <summary>
@@ -272,9 +276,12 @@ namespace MideNex
         }
 
         public StatusWindow(string phone, string port, string baudrate, bool is2G, ModemActions action, AdjusterSettings adjuster, string firmware)
-            : this(phone, port, baudrate, is2G, action, adjuster)
+            : this(phone, port, baudrate, is2G)
         {
             _firmware = firmware;
+            _action = action;
+            _adjuster = adjuster;
+            worker.RunWorkerAsync();
         }
 
         public StatusWindow(string phone, string port, string baudrate, bool is2G, ModemActions action, List<string> listOfSms)
@@ -489,10 +496,11 @@ namespace MideNex
                 if (worker.CancellationPending)
                     return null;
 
-                if (array == null || array.Count != 9)
+                if (array == null || array.Count != (modbus.isTCPAnswer ? 13 : 9))
                     CheckResponseAtModem(modbus);
 
-                n = (array[3] << 8) + array[4] + (array[5] << 24) + (array[6] << 16);
+                int at = modbus.isTCPAnswer ? 9 : 3;
+                n = (array[at] << 8) + array[at + 1] + (array[at + 2] << 24) + (array[at + 3] << 16);
                 np100 = n;
                 ni32 = 0;
 
