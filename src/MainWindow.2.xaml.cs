@@ -164,7 +164,8 @@ namespace MideNex
             string originalMessage = new TextRange(richSMSData.Document.ContentStart, richSMSData.Document.ContentEnd).Text.Replace("\r\n", string.Empty);
             List<string> listResult = new List<string>();
 
-            string msg = ConvertTo7bit(originalMessage);
+            // текст не только из ASCII отправляется в UCS2 (DCS 08), иначе в 7-битной кодировке (DCS 00)
+            string msg = originalMessage.All(c => c < 0x80) ? "00" + ConvertTo7bit(originalMessage) : "08" + ConvertToUcs2(originalMessage);
 
             listResult.Add(msg);
 
@@ -199,6 +200,16 @@ namespace MideNex
             return msg;
         }
 
+        private static string ConvertToUcs2(string text)
+        {
+            byte[] input = Encoding.BigEndianUnicode.GetBytes(text);
+
+            string msg = input.Length.ToString("x2");
+            foreach(byte symbol in input)
+                msg += symbol.ToString("x2");
+            return msg;
+        }
+
         private static List<string> PrepareSmsBody(string phone, int phoneLength, IEnumerable<string> listBody)
         {
             List<string> listResult = new List<string>();
@@ -210,7 +221,7 @@ namespace MideNex
                 sms += (phoneLength.ToString("x2"));
                 sms += "91";    // type of address
                 sms += phone;
-                sms += "0000";
+                sms += "00";    // PID, за ним DCS в начале body
                 sms += body;
                 listResult.Add(sms);
             }
