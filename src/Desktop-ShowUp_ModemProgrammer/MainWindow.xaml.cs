@@ -669,6 +669,8 @@ namespace MideNex
 					if (!File.Exists(firmwarePath))
 						return;
 				}
+				else
+					return;
 
 				if (_isServer && !_isConnectedToServer)
 				{
