@@ -237,6 +237,8 @@ namespace MideNex
             : this()
 		{
 			this._isAdjuster = isAdjuster;
+			if (_isAdjuster)
+				checkSMSWorker.CancelAsync();
 		}
 
 
