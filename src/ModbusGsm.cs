@@ -104,27 +104,27 @@ namespace MideNex
             }
             catch (InvalidOperationException ie)
             {
-                throw new DrasavanException(ie.Message);
+                throw new ModemException(ie.Message);
             }
             catch (ArgumentOutOfRangeException aoe)
             {
-                throw new DrasavanException(aoe.Message);
+                throw new ModemException(aoe.Message);
             }
             catch (ArgumentException ae)
             {
-                throw new DrasavanException(ae.Message);
+                throw new ModemException(ae.Message);
             }
             catch (System.IO.IOException ioe)
             {
-                throw new DrasavanException(ioe.Message);
+                throw new ModemException(ioe.Message);
             }
             catch (UnauthorizedAccessException uae)
             {
-                throw new DrasavanException(uae.Message);
+                throw new ModemException(uae.Message);
             }
             catch (Exception e)
             {
-                throw new DrasavanException(e.Message);
+                throw new ModemException(e.Message);
             }
         }
         #endregion
@@ -155,31 +155,31 @@ namespace MideNex
             switch (code)
             {
                 case 1:
-                    throw new DrasavanException("Неправильный запрос к функции 2В!");
+                    throw new ModemException("Неправильный запрос к функции 2В!");
                 case 2:
-                    throw new DrasavanException("Неправильный адрес в запросе!");
+                    throw new ModemException("Неправильный адрес в запросе!");
                 case 3:
-                    throw new DrasavanException("Неправильная длина данных!");
+                    throw new ModemException("Неправильная длина данных!");
                 case 4:
-                    throw new DrasavanException("Попытка записи в недопустимый адрес памяти!");
+                    throw new ModemException("Попытка записи в недопустимый адрес памяти!");
                 case 5:
-                    throw new DrasavanException("Уставку нельзя изменять по протоколу!");
+                    throw new ModemException("Уставку нельзя изменять по протоколу!");
                 case 6:
-                    throw new DrasavanException("Выход за рамки допустимого диапазона значений!");
+                    throw new ModemException("Выход за рамки допустимого диапазона значений!");
                 case 7:
-                    throw new DrasavanException("Попытка изменения уставки в работе!");
+                    throw new ModemException("Попытка изменения уставки в работе!");
                 case 8:
-                    throw new DrasavanException("Перевод в адаптивный режим ЗАПРЕЩЕН! Снизьте частоту как мининимум до частоты дегазации.");
+                    throw new ModemException("Перевод в адаптивный режим ЗАПРЕЩЕН! Снизьте частоту как мининимум до частоты дегазации.");
                 case 9:
-                    throw new DrasavanException("Перевод в адаптивный режим ЗАПРЕЩЕН! Скорректируйте линейку частот.");
+                    throw new ModemException("Перевод в адаптивный режим ЗАПРЕЩЕН! Скорректируйте линейку частот.");
                 case 10:
-                    throw new DrasavanException("Введено недопустимое значение параметра! Скорректируйте и попробуйте снова.");
+                    throw new ModemException("Введено недопустимое значение параметра! Скорректируйте и попробуйте снова.");
                 case 11:
-                    throw new DrasavanException("Изменять запрещено! Дождитесь завершения операции реверса.");
+                    throw new ModemException("Изменять запрещено! Дождитесь завершения операции реверса.");
                 case 12:
-                    throw new DrasavanException("Изменять запрещено! Остановите станцию и включите  адаптивный режим работы!");
+                    throw new ModemException("Изменять запрещено! Остановите станцию и включите  адаптивный режим работы!");
                 default:
-                    throw new DrasavanException("Код ошибки: " + code);
+                    throw new ModemException("Код ошибки: " + code);
             }
         }
 

@@ -1996,7 +1996,7 @@ namespace MideNex {
             } else if(VPoInt >= 0x2bc && VPoInt < 0x320) {
                 // the value is stored as it is
             } else {
-                throw new DrasavanException("Неправильный тим соединения");
+                throw new ModemException("Неправильный тим соединения");
             }
             Data[212] = (byte) ((value >> 8) & 0xFF);
             Data[213] = (byte) (value & 0xFF);

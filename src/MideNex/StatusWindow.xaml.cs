@@ -1752,13 +1752,13 @@ namespace MideNex
                                     if (val < 305)
                                     {
                                         AddMessage("Неправильная версия модема. Для работы нужна v3.05");
-                                        throw new DrasavanException("Неправильная версия модема. Для работы нужна v3.05!");
+                                        throw new ModemException("Неправильная версия модема. Для работы нужна v3.05!");
                                     }
                                 }
                                 else
                                 {
                                     AddMessage("Невозможно считать версию модема!");
-                                    throw new DrasavanException("Невозможно считать версию модема!");
+                                    throw new ModemException("Невозможно считать версию модема!");
                                 }
                             }
                             else
@@ -1776,7 +1776,7 @@ namespace MideNex
                     }
                     Successfully = true;
                 }
-                catch (DrasavanException ex)
+                catch (ModemException ex)
                 {
                     if (isShowMessages)
                         MyMessageBox.Show(ex.Message, "Информация о ошибке", MessageBoxButton.OK, MessageBoxImage.Warning);

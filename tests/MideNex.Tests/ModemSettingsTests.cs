@@ -39,7 +39,7 @@ public class ModemSettingsTests
     [Fact]
     public void ConnectionTypeOfUnknownFirmwareIsRefused()
     {
-        Assert.Throws<DrasavanException>(() => Modem(600).SetConnType(1));
+        Assert.Throws<ModemException>(() => Modem(600).SetConnType(1));
     }
 
     /// <summary>
