@@ -232,7 +232,6 @@ namespace MideNex
         /// </summary>
         private void btUpdate_Click(object sender, RoutedEventArgs e)
         {
-            object lockThis = null;
             bool updated = false;
             try
             {
@@ -318,11 +317,11 @@ namespace MideNex
                     }
                 }
                 #endregion
-                bool behind = false;
+                bool lockTaken = false;
                 try
                 {
                     // блокируем ModbusProvider
-                    Monitor.Enter(lockThis = ModbusProvider.LockThis, ref behind);
+                    Monitor.Enter(ModbusProvider.LockThis, ref lockTaken);
                     #region попытка дозвониться в случае непрямого подключения
                     // если нет соединения с модемом
                     // в случае работы напрямую
@@ -403,7 +402,7 @@ namespace MideNex
                 }
                 finally
                 {
-                    if (behind) Monitor.Exit(lockThis);
+                    if (lockTaken) Monitor.Exit(ModbusProvider.LockThis);
                 }
             }
             catch (Exception ex)
@@ -536,12 +535,11 @@ namespace MideNex
                     }
                 }
 
-                bool behind = false;
-                object lockThis = null;
+                bool lockTaken = false;
                 try
                 {
                     // блокируем ModbusProvider
-                    Monitor.Enter(lockThis = ModbusProvider.LockThis, ref behind);
+                    Monitor.Enter(ModbusProvider.LockThis, ref lockTaken);
 
                     #region попытка дозвониться в случае непрямого подключения
                     // если нет соединения с модемом
@@ -586,7 +584,7 @@ namespace MideNex
                 }
                 finally
                 {
-                    if (behind) Monitor.Exit(lockThis);
+                    if (lockTaken) Monitor.Exit(ModbusProvider.LockThis);
                 }
             }
             catch (Exception ex)
