@@ -607,7 +607,7 @@ namespace MideNex
                 int ppr1 = 0;
                 int cbr = 0;
                 int step = 0;
-                List<byte> screamBlock;
+                List<byte> firmwareBlock;
                 List<byte> response;
 
                 // if phone not coincidential to current connection then forbid to firmware continuation
@@ -642,9 +642,9 @@ namespace MideNex
                         if (batchsize_new >= batchsize)
                             batchsize_new = batchsize;
 
-                        screamBlock = array.GetRange(n1, batchsize_new);
+                        firmwareBlock = array.GetRange(n1, batchsize_new);
 
-                        response = modbus.GetFunctionPackage1019(_isServer ? 2020 : 1019, 0, n1, screamBlock);
+                        response = modbus.GetFunctionPackage1019(_isServer ? 2020 : 1019, 0, n1, firmwareBlock);
                         if (worker.CancellationPending)
                             return;
                         if (response == null)
@@ -699,7 +699,7 @@ namespace MideNex
                 // checking checksum
                 if (step == 1)
                 {
-                    screamBlock = array.GetRange(250, 2);
+                    firmwareBlock = array.GetRange(250, 2);
                     AddMessageAndUpdateTimer("Проверка контрольной суммы...");
                     
                     // block check sum
@@ -718,7 +718,7 @@ namespace MideNex
                     int resp2 = response[modbus.isTCPAnswer ? 14 : 8];
 
                     // if check sums unequal then error
-                    if (screamBlock[0] != resp2 || screamBlock[1] != resp1) 
+                    if (firmwareBlock[0] != resp2 || firmwareBlock[1] != resp1) 
                     {
                         // full firmware repeat needed
                         MainWindow.SavedFirmwareStep = 3;
