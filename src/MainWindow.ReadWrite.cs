@@ -30,7 +30,7 @@ namespace MideNex
             BinaryReader reader = null;
             try
             {
-                using (reader = new BinaryReader(new FileStream(Path.Combine(Common.StartupDirectory, "MideNex.bin"), FileMode.Open)))
+                using (reader = new BinaryReader(new FileStream(Path.Combine(Common.StartupDirectory, Common.BINARY_FILE_NAME), FileMode.Open)))
                 {
                     // порт
                     string port = reader.ReadString();
@@ -146,7 +146,7 @@ namespace MideNex
             BinaryWriter writer = null;
             try
             {
-                using (writer = new BinaryWriter(new FileStream(Path.Combine(Common.StartupDirectory, "MideNex.bin"), FileMode.Create)))
+                using (writer = new BinaryWriter(new FileStream(Path.Combine(Common.StartupDirectory, Common.BINARY_FILE_NAME), FileMode.Create)))
                 {
                     // телефон
                     string phone = _isServer ? cbModemPhoneServer.Text
