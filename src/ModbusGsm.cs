@@ -373,7 +373,7 @@ namespace MideNex
             if (GSMCheckAT(ref responseMessage))
                 return true;
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < DefaultNumberIteration; i++)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
                     break;
@@ -393,7 +393,7 @@ namespace MideNex
         // Команда Attention (Внимание). 
         public override bool GSMCheckAT(ref string responseMessage)
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < DefaultNumberIteration; i++)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
                     break;
@@ -682,7 +682,7 @@ namespace MideNex
         public List<byte> GSMGetFunctionPackageFor3Values(byte address, byte function, int valueAdr, int value1, int value2, int value3)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -708,7 +708,7 @@ namespace MideNex
         {
             bool getResponse = false;
 
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -770,7 +770,7 @@ namespace MideNex
         public override List<byte> GetFunction(byte address, byte function, byte hiStartAdr, byte lowStartAdr, byte hiQuantity, byte lowQuantity)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -831,7 +831,7 @@ namespace MideNex
         public override List<byte> GetFunction(byte address, byte function, byte hiStartAdr, byte lowStartAdr, byte hiQuantity, byte lowQuantity, byte[] values)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -864,7 +864,7 @@ namespace MideNex
             byte hiRecordNum, byte lowRecordNum, byte hiRecordLen, byte lowRecordLen)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 _buffer.Clear();
@@ -887,7 +887,7 @@ namespace MideNex
             byte hiRecordNum2, byte lowRecordNum2, byte hiRecordLen2, byte lowRecordLen2)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 _buffer.Clear();
@@ -943,7 +943,7 @@ namespace MideNex
         public override List<byte> GetFunctionPackage1019(int address, byte type, int cmdData, List<byte> values)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 _buffer.Clear();
@@ -980,7 +980,7 @@ namespace MideNex
         public override List<byte> GetFunctionPackage1013(int address, byte stationId, byte hronotype)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -1134,7 +1134,7 @@ namespace MideNex
         public override List<byte> GetFunction2BPart1Package(byte address)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
 
             while (repeatTimes-- > 0)
             {
@@ -1158,7 +1158,7 @@ namespace MideNex
         public override List<byte> GetFunction2BPart2Package(byte address)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))
@@ -1180,7 +1180,7 @@ namespace MideNex
         public override List<byte> GetFunction2BPart3Package(byte address)
         {
             bool getResponse = false;
-            int repeatTimes = 3;
+            int repeatTimes = DefaultNumberIteration;
             while (repeatTimes-- > 0)
             {
                 if (App.AbortingOperation.WaitOne(0, false))

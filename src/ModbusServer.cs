@@ -460,7 +460,7 @@ namespace MideNex
         {
             bool success = false;
     
-            int numberOfReconnections = 3;
+            int numberOfReconnections = DefaultNumberIteration;
 
             while (numberOfReconnections-- > 0)
             {
