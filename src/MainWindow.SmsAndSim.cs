@@ -122,13 +122,13 @@ namespace MideNex
 
         private void tbProtocol_SU_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _data.SetProtocol_SU((int)tbProtocol_SU.SelectedIndex);
+            _data.SetProtocol_SU(tbProtocol_SU.SelectedIndex);
             CheckForEnableApplyButton();
         }
 
         private void cbLevelLog_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _data.SetLevelLog((int)cbLevelLog.SelectedIndex);
+            _data.SetLevelLog(cbLevelLog.SelectedIndex);
             CheckForEnableApplyButton();
         }
 

@@ -255,7 +255,7 @@ namespace MideNex
                 _bitbuf = (_bitbuf << 8) | (uint)c;
                 _bits += 8;
             }
-            _bits -= (Int64)len;
+            _bits -= len;
             return (int)(_bitbuf >> (int)_bits) & ((1 << len) - 1);
         }
         /// <summary>

@@ -1641,7 +1641,7 @@ namespace MideNex
                         }
 
                         byte dataByteCount = (byte)(smsText.Length / 2 - 1);
-                        modbus.GSMSendATCMGS((byte)dataByteCount);
+                        modbus.GSMSendATCMGS(dataByteCount);
                         if (modbus.GSMGetCommandResponseForSendSMS(ref text, GsmTimeout.SEND))
                         {
                             modbus.GSMSendSMSData(from);
