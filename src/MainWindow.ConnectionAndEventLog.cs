@@ -147,8 +147,7 @@ namespace MideNex
                 btUpdate.IsEnabled = !string.IsNullOrEmpty(cbModemPhoneServer.Text) && !string.IsNullOrEmpty(cbOwnPhone.Text);
                 cbModemPhone_TextChanged(cbModemPhoneServer, null);
 
-                var oldUpdateRes = true;
-                oldUpdateRes = btUpdate.IsEnabled;
+                var oldUpdateRes = btUpdate.IsEnabled;
 
                 cbModemPhone_TextChanged(cbOwnPhone, null);
 

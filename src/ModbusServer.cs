@@ -137,17 +137,9 @@ namespace MideNex
 
         public List<byte> GetResponseFirmware(int count)
         {
-            bool success = false;
-
             _buffer.Clear();
 
             if (!GetResponse(count))
-            {
-                return null;
-            }
-            success = true;
-
-            if (!success)
             {
                 return null;
             }
@@ -229,7 +221,6 @@ namespace MideNex
         protected override bool GSMGetResponseAfterWait()
         {
             int responseSize = 0;
-            bool success = false;
             Stopwatch readTimeoutStopWatch = new Stopwatch();
             readTimeoutStopWatch.Start();
             byte[] receive = new byte[256];
@@ -262,8 +253,7 @@ namespace MideNex
 
             readTimeoutStopWatch.Stop();
 
-            success = true;
-            return success;
+            return true;
         }
 
         protected override void Write(byte[] bytes, int size)

@@ -453,8 +453,7 @@ namespace MideNex {
 
         public int GetLevelLog() {
             var val = Data[276] * Bit8 + Data[277];
-            var mask = val >> 13;
-            return mask;
+            return val >> 13;
         }        
 
         public string GetTimeCall() {
@@ -1446,8 +1445,7 @@ namespace MideNex {
         }
 
         public string GetGprsDns() {
-            var res = Data[157] + "." + Data[156] + "." + Data[159] + "." + Data[158];
-            return res;
+            return Data[157] + "." + Data[156] + "." + Data[159] + "." + Data[158];
         }
 
         public void SetGprsDns(byte v1, byte v2, byte v3, byte v4) {
@@ -1458,8 +1456,7 @@ namespace MideNex {
         }
 
         public string GetGprsDns2() {
-            var i = Data[239] + "." + Data[238] + "." + Data[241] + "." + Data[240];
-            return i;
+            return Data[239] + "." + Data[238] + "." + Data[241] + "." + Data[240];
         }
 
         public void SetGprsDns2(byte v1, byte v2, byte v3, byte v4) {
@@ -1550,8 +1547,7 @@ namespace MideNex {
         }
 
         public string GetGprsDns_SIM2() {
-            var res = Data[353] + "." + Data[352] + "." + Data[355] + "." + Data[354];
-            return res;
+            return Data[353] + "." + Data[352] + "." + Data[355] + "." + Data[354];
         }
 
         public void SetGprsDns_SIM2(byte v1, byte v2, byte v3, byte v4) {
@@ -1562,8 +1558,7 @@ namespace MideNex {
         }
 
         public string GetGprsDns2_SIM2() {
-            var i = Data[357] + "." + Data[356] + "." + Data[359] + "." + Data[358];
-            return i;
+            return Data[357] + "." + Data[356] + "." + Data[359] + "." + Data[358];
         }
 
         public void SetGprsDns2_SIM2(byte v1, byte v2, byte v3, byte v4) {
@@ -1574,8 +1569,7 @@ namespace MideNex {
         }
 
         public string GetLanIp() {
-            var i = Data[228] + "." + Data[229] + "." + Data[230] + "." + Data[231];
-            return i;
+            return Data[228] + "." + Data[229] + "." + Data[230] + "." + Data[231];
         }
 
         public void SetLanIp(byte v1, byte v2, byte v3, byte v4) {
@@ -1610,8 +1604,7 @@ namespace MideNex {
         }
 
         public string GetLanMask() {
-            var i = Data[232] + "." + Data[233] + "." + Data[234] + "." + Data[235];
-            return i;
+            return Data[232] + "." + Data[233] + "." + Data[234] + "." + Data[235];
         }
 
         public void SetLanMask(byte v1, byte v2, byte v3, byte v4) {

@@ -565,8 +565,7 @@ namespace MideNex
                 AddMessageAndUpdateTimer("\nOK\n");
 
                 Successfully = true;
-                byte[] retValue = listRtt.ToArray();
-                return retValue;
+                return listRtt.ToArray();
             }
             catch
             {
@@ -986,8 +985,7 @@ namespace MideNex
                 AddMessageAndUpdateTimer("OK\n");
                 Successfully = true;
 
-                byte[] retValue = from.ToArray();
-                return retValue;
+                return from.ToArray();
             }
             catch (Exception ex)
             {
@@ -1209,8 +1207,7 @@ namespace MideNex
                 MainWindow.SavedQuantityFiles = 0;
                 MainWindow.SavedPercent = 0;
 
-                byte[] retValue = outp.ToArray();
-                return retValue;
+                return outp.ToArray();
             }
             catch (Exception ex)
             {
@@ -1414,8 +1411,7 @@ namespace MideNex
                 MainWindow.SavedArchiveEventLog = new List<byte>();
                 MainWindow.SavedDearchiveEventLog = new List<byte>();
 
-                byte[] retValue = outp.ToArray();
-                return retValue;
+                return outp.ToArray();
             }
             catch
             {
