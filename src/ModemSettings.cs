@@ -31,7 +31,7 @@ namespace MideNex {
 
         public ModemSettings() {
             IsInit = false;
-            Data = new byte[Bit10];
+            Data = new byte[1024];
         }
 
         public ModemSettings(IEnumerable<Byte> listOfParameters) : this() {
@@ -112,7 +112,7 @@ namespace MideNex {
         public string RamStat {
             get {
                 string res;
-                int x = Data[Bit4] * Bit8 + Data[17];
+                int x = Data[16] * Bit8 + Data[17];
                 if((x & Bit5) > 0)
                     res = "В памяти есть сжатый лог файл";
                 else if((x & Bit4) > 0)
@@ -589,10 +589,10 @@ namespace MideNex {
         }
 
         public string Uext {
-            get { return ((Data[Bit6] * Bit8 + Data[65]) / 100f).ToString(); }
+            get { return ((Data[64] * Bit8 + Data[65]) / 100f).ToString(); }
             set {
                 var val = Convert.ToInt32(float.Parse(value) * 100);
-                Data[Bit6] = (byte) ((val >> 8) & 0xFF);
+                Data[64] = (byte) ((val >> 8) & 0xFF);
                 Data[65] = (byte) (val & 0xFF);
             }
         }
