@@ -1,6 +1,6 @@
 namespace MideNex
 {
-    public enum ModbasTimeout
+    public enum ModbusTimeout
     {
         DEFAULT = 70,      // Время отклика от прибора
     }
