@@ -100,10 +100,12 @@ namespace MideNex
 
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {            
-            Process p = new Process();
-            p.StartInfo.UseShellExecute = true;
-            p.StartInfo.FileName = "http://www.vendor.example";
-            p.Start();
+            using (Process p = new Process())
+            {
+                p.StartInfo.UseShellExecute = true;
+                p.StartInfo.FileName = "http://www.vendor.example";
+                p.Start();
+            }
         }
     }
 }
