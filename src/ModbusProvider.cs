@@ -115,12 +115,15 @@ namespace MideNex {
         public int NumberOfFiles;
         public int FileLength;
 
-        public void Interpret(byte[] message) {
+        public bool Interpret(byte[] message) {
             try {
 
                 NumberOfFiles = (message[10] << 8) + message[11];
                 FileLength = (message[14] << 8) + message[15];
-            } catch { }
+                return true;
+            } catch {
+                return false;
+            }
         }
 
     }
