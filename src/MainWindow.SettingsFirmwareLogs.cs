@@ -768,7 +768,7 @@ namespace MideNex
 				{
 					try
 					{
-						var statusWindow = new StatusWindow(cbModemPhone.Text, cbPortsCSD.Text, cbBaudrate.Text, _is2G.IsChecked.Value,
+						var statusWindow = new StatusWindow(cbModemPhone.Text, _isAdjuster ? cbPorts485.Text : cbPortsCSD.Text, cbBaudrate.Text, _is2G.IsChecked.Value,
 						                                    ModemActions.Disconnect, new AdjusterSettings(_isAdjuster, _isShowAll));
 						statusWindow.ShowDialog();
 
@@ -944,7 +944,7 @@ namespace MideNex
 				{
 					try
 					{
-						var statusWindow = new StatusWindow(cbModemPhone.Text, cbPortsCSD.Text, cbBaudrate.Text, _is2G.IsChecked.Value,
+						var statusWindow = new StatusWindow(cbModemPhone.Text, _isAdjuster ? cbPorts485.Text : cbPortsCSD.Text, cbBaudrate.Text, _is2G.IsChecked.Value,
 						                                    ModemActions.Disconnect, new AdjusterSettings(_isAdjuster, _isShowAll));
 						statusWindow.ShowDialog();
 
