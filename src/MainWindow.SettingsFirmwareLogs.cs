@@ -477,7 +477,7 @@ namespace MideNex
 				return;
 			}
 
-			if (!int.TryParse(value, out var newValue) || newValue < 1 || newValue >= 500000)
+			if (!int.TryParse(value, out var newValue) || newValue < 1 || newValue > 500000)
 			{
 				tb.Foreground = tb.BorderBrush = errorForeground;
 				tb.ToolTip = "Введите корректное значение! (1..500000)";
