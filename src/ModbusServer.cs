@@ -253,7 +253,7 @@ namespace MideNex
 
             readTimeoutStopWatch.Stop();
 
-            return true;
+            return _buffer.Count > 0;
         }
 
         protected override void Write(byte[] bytes, int size)
