@@ -317,7 +317,7 @@ namespace MideNex
             if (!isCanceled)
                 AddMessage(ref text);
             else
-                listOfActions.Content += text;
+                worker_ProgressChanged(null, new ProgressChangedEventArgs(0, text));
             text = "";
         }
 
@@ -332,7 +332,7 @@ namespace MideNex
             if (!isCanceled)
                 worker.ReportProgress(0, text);
             else
-                listOfActions.Content += text;
+                worker_ProgressChanged(null, new ProgressChangedEventArgs(0, text));
         }
 
         private void AddMessage(string text)
