@@ -1469,7 +1469,7 @@ namespace MideNex
                                 return;
                             }
 
-                            rsp = System.Text.Encoding.ASCII.GetString(response.ToArray());
+                            rsp = response == null ? "" : System.Text.Encoding.ASCII.GetString(response.ToArray());
                             
 
                             if (response == null || response.Count != 5)
