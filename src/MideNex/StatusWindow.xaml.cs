@@ -1588,6 +1588,7 @@ namespace MideNex
                     if (text.Contains(ModbusGsm.GsmMsgReset[0]))
                     {
                         AddMessage(ModbusGsm.GsmMsgReset[0]);
+                        Successfully = true;
                     }
 
                 }
